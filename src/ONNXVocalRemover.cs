@@ -137,13 +137,13 @@ namespace VocalRemoverApp
                 if (inputDims[2] > 0) freqBins = inputDims[2];
                 if (inputDims[3] > 0) modelFrames = inputDims[3];
 
-                // nFft is derived as twice the bin count. With 1025 bins that gives nFft = 2050
-                // and hop = 2050/4 = 512 by integer division.
-                nFft = (freqBins) * 2;      // se dim2=1025 -> nFft=2050
+                // nFft is derived from the bin count, bins = nFft/2 + 1. With 1025 bins that gives
+                // nFft = 2048 and hop = 2048/4 = 512.
+                nFft = (freqBins - 1) * 2;  // se dim2=1025 -> nFft=2048
                 hopLength = nFft / 4;
 
-                // The sample count that yields exactly modelFrames frames: (256-1)*512 + 2050 =
-                // 132610. Overlap then becomes 4*512 = 2048.
+                // The sample count that yields exactly modelFrames frames: (256-1)*512 + 2048 =
+                // 132608. Overlap then becomes 4*512 = 2048.
                 int chunkSamples = (modelFrames - 1) * hopLength + nFft;
                 if (chunkSamples > 0)
                 {
@@ -505,8 +505,8 @@ namespace VocalRemoverApp
                 }
                 else
                 {
-                    // With the 4D model defaults (chunk 132610, hop 512) and Overlap 0.25 this is
-                    // (int)33152.5 = 33152, giving a step of 99458. Any positive Overlap is raised
+                    // With the 4D model defaults (chunk 132608, hop 512) and Overlap 0.25 this is
+                    // 33152, giving a step of 99456. Any positive Overlap is raised
                     // to at least four hops (2048).
                     overlapLen = (int)(chunkSizeSamples * options.Overlap);
                     int minOverlap = hopLength * 4;
@@ -519,7 +519,7 @@ namespace VocalRemoverApp
                 if (stepLen <= 0) stepLen = chunkSizeSamples;
 
                 // Ceiling division, so the last chunk covers the tail. A 300000-frame track with
-                // step 99458 gives 4 chunks.
+                // step 99456 gives 4 chunks.
                 int numChunks = (totalFrames + stepLen - 1) / stepLen;
 
                 LogDebug($"ProcessAudioChunks: chunks={numChunks}, chunkSize={chunkSizeSamples}, overlapSamples={overlapLen}, step={stepLen}");
@@ -679,9 +679,9 @@ namespace VocalRemoverApp
 
             for (int shift = 0; shift < options.Shifts; shift++)
             {
-                // The offset step is numFreqBins/(Shifts*2). With 1025 columns and 2 shifts it is
-                // 256, so the offsets are 0 and 256. If Shifts*2 exceeds the column count, every
-                // offset is 0.
+                // The offset step is numFreqBins/(Shifts*2), the second index being the frames.
+                // With 256 frames and 2 shifts it is 64, so the offsets are 0 and 64. If Shifts*2
+                // exceeds the frame count, every offset is 0.
                 int timeShift = shift * (numFreqBins / (options.Shifts * 2));
 
                 Complex[,] shiftedL = ShiftSTFT(stftL, timeShift);
@@ -739,8 +739,8 @@ namespace VocalRemoverApp
             int frames = stftL.GetLength(0);
             int freqBins = stftL.GetLength(1);
 
-            // The tensor shape follows the STFT array, [1, 4, frames, bins]. The model's declared
-            // axis order must match this layout.
+            // The tensor shape follows the STFT array, [bin, frame] from StftUtils, so
+            // [1, 4, bins, frames] as the model declares.
             var tensor = new DenseTensor<float>(new[] { 1, 4, frames, freqBins });
 
             for (int t = 0; t < frames; t++)
