@@ -24,7 +24,7 @@ namespace VocalRemoverExample
 
                 if (!result.Success)
                 {
-                    Console.WriteLine("Errore: " + result.Error);
+                    Console.WriteLine("Separazione fallita: " + result.Error);
                     return 1;
                 }
 
