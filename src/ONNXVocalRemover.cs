@@ -94,7 +94,8 @@ namespace VocalRemoverApp
             catch (Exception ex)
             {
                 LogAndNotify($"ERRORE: {ex.Message}");
-                // Wraps any load or metadata error. The log writer stays open until Dispose.
+                // Wraps any load or metadata error. No object is returned, so the log closes here.
+                logWriter.Dispose();
                 throw new Exception("Errore caricamento modello ONNX: " + ex.Message, ex);
             }
         }
@@ -679,10 +680,10 @@ namespace VocalRemoverApp
 
             for (int shift = 0; shift < options.Shifts; shift++)
             {
-                // The offset step is numFreqBins/(Shifts*2), the second index being the frames.
-                // With 256 frames and 2 shifts it is 64, so the offsets are 0 and 64. If Shifts*2
-                // exceeds the frame count, every offset is 0.
-                int timeShift = shift * (numFreqBins / (options.Shifts * 2));
+                // The offset step is numFrames/(Shifts*2). With 256 frames and 2 shifts it is 64,
+                // so the offsets are 0 and 64. If Shifts*2 exceeds the frame count, every offset
+                // is 0.
+                int timeShift = shift * (numFrames / (options.Shifts * 2));
 
                 Complex[,] shiftedL = ShiftSTFT(stftL, timeShift);
                 Complex[,] shiftedR = ShiftSTFT(stftR, timeShift);
@@ -707,7 +708,7 @@ namespace VocalRemoverApp
         }
 
         /// <summary>
-        /// Moves the second array index by shiftFrames, either direction, and fills vacated cells
+        /// Moves the first array index by shiftFrames, either direction, and fills vacated cells
         /// with zero. Content shifted past the edge is lost, so shifting back does not restore it.
         /// A zero shift returns the same array, not a copy.
         /// </summary>
@@ -723,9 +724,9 @@ namespace VocalRemoverApp
             {
                 for (int k = 0; k < numFreqBins; k++)
                 {
-                    int srcK = k - shiftFrames;
-                    if (srcK >= 0 && srcK < numFreqBins)
-                        shifted[f, k] = stft[f, srcK];
+                    int srcF = f - shiftFrames;
+                    if (srcF >= 0 && srcF < numFrames)
+                        shifted[f, k] = stft[srcF, k];
                     else
                         shifted[f, k] = Complex.Zero;
                 }
@@ -739,19 +740,18 @@ namespace VocalRemoverApp
             int frames = stftL.GetLength(0);
             int freqBins = stftL.GetLength(1);
 
-            // The tensor shape follows the STFT array, [bin, frame] from StftUtils, so
-            // [1, 4, bins, frames] as the model declares.
-            var tensor = new DenseTensor<float>(new[] { 1, 4, frames, freqBins });
+            // The STFT array is [frame, bin]; the model declares [1, 4, bins, frames].
+            var tensor = new DenseTensor<float>(new[] { 1, 4, freqBins, frames });
 
             for (int t = 0; t < frames; t++)
             {
                 for (int f = 0; f < freqBins; f++)
                 {
                     // CHANNEL ORDER: [L_Re, L_Im, R_Re, R_Im]
-                    tensor[0, 0, t, f] = (float)stftL[t, f].Real;
-                    tensor[0, 1, t, f] = (float)stftL[t, f].Imaginary;
-                    tensor[0, 2, t, f] = (float)stftR[t, f].Real;
-                    tensor[0, 3, t, f] = (float)stftR[t, f].Imaginary;
+                    tensor[0, 0, f, t] = (float)stftL[t, f].Real;
+                    tensor[0, 1, f, t] = (float)stftL[t, f].Imaginary;
+                    tensor[0, 2, f, t] = (float)stftR[t, f].Real;
+                    tensor[0, 3, f, t] = (float)stftR[t, f].Imaginary;
                 }
             }
 
@@ -765,8 +765,8 @@ namespace VocalRemoverApp
         private Complex[,] ExtractSTFTFromTensor(Tensor<float> tensor)
         {
             var dims = tensor.Dimensions.ToArray();
-            int frames = dims[2];
-            int freqBins = dims[3];
+            int frames = dims[3];
+            int freqBins = dims[2];
 
             Complex[,] stft = new Complex[frames, freqBins];
 
@@ -774,8 +774,8 @@ namespace VocalRemoverApp
             {
                 for (int f = 0; f < freqBins; f++)
                 {
-                    float real = tensor[0, 0, t, f];
-                    float imag = tensor[0, 1, t, f];
+                    float real = tensor[0, 0, f, t];
+                    float imag = tensor[0, 1, f, t];
                     stft[t, f] = new Complex(real, imag);
                 }
             }

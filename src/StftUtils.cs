@@ -5,7 +5,7 @@ using MathNet.Numerics.IntegralTransforms;
 namespace VocalRemoverApp
 {
     /// <summary>
-    /// STFT con finestra di Hann, senza padding centrale. Layout [bin, frame], bin 0..nFft/2.
+    /// STFT con finestra di Hann, senza padding centrale. Layout [frame, bin], bin 0..nFft/2.
     /// </summary>
     public static class StftUtils
     {
@@ -19,7 +19,7 @@ namespace VocalRemoverApp
         {
             double[] window = HannWindow(nFft);
             int bins = nFft / 2 + 1;
-            Complex[,] stft = new Complex[bins, numFrames];
+            Complex[,] stft = new Complex[numFrames, bins];
             Complex[] buffer = new Complex[nFft];
 
             for (int t = 0; t < numFrames; t++)
@@ -35,7 +35,7 @@ namespace VocalRemoverApp
                 Fourier.Forward(buffer, FourierOptions.Matlab);
 
                 for (int k = 0; k < bins; k++)
-                    stft[k, t] = buffer[k];
+                    stft[t, k] = buffer[k];
             }
 
             return stft;
@@ -44,8 +44,8 @@ namespace VocalRemoverApp
         public static float[] InverseStft(Complex[,] stft, int nFft, int hop, int length)
         {
             double[] window = HannWindow(nFft);
-            int bins = stft.GetLength(0);
-            int numFrames = stft.GetLength(1);
+            int numFrames = stft.GetLength(0);
+            int bins = stft.GetLength(1);
             int total = Math.Max(length, (numFrames - 1) * hop + nFft);
             double[] output = new double[total];
             double[] windowSum = new double[total];
@@ -57,9 +57,9 @@ namespace VocalRemoverApp
                 for (int k = 0; k < nFft; k++)
                 {
                     if (k < bins)
-                        buffer[k] = stft[k, t];
+                        buffer[k] = stft[t, k];
                     else
-                        buffer[k] = Complex.Conjugate(stft[nFft - k, t]);
+                        buffer[k] = Complex.Conjugate(stft[t, nFft - k]);
                 }
 
                 Fourier.Inverse(buffer, FourierOptions.Matlab);

@@ -111,7 +111,8 @@ namespace VocalRemoverApp.Tests
         public async Task TtaAndNoOverlap_KeepTheSeparation()
         {
             string dir = Audio.NewDir();
-            string input = Audio.WriteWav(Path.Combine(dir, "song.wav"), Rate, 2, Audio.Song(Rate, 5.0));
+            // Tono sinistro a 18 kHz: uno shift lungo le frequenze lo perderebbe
+            string input = Audio.WriteWav(Path.Combine(dir, "song.wav"), Rate, 2, Audio.Song(Rate, 5.0, 18000f));
 
             using (var remover = new ONNXVocalRemover(Audio.ModelPath))
             {
@@ -124,7 +125,7 @@ namespace VocalRemoverApp.Tests
                 {
                     for (int i = start; i < start + 60000; i++)
                     {
-                        float expected = Audio.Tone(1000f, 0.3f, i, Rate);
+                        float expected = Audio.Tone(18000f, 0.3f, i, Rate);
                         Assert.Equal(expected, tta[i * 2], 1e-3f);
                         Assert.Equal(expected, tta[i * 2 + 1], 1e-3f);
                         Assert.Equal(expected, noOverlap[i * 2], 1e-3f);
