@@ -734,13 +734,12 @@ namespace VocalRemoverApp
             return shifted;
         }
 
-        // Prepara tensor [1, 4, dim0, dim1] partendo dagli STFT
+        // Prepara tensor [1, 4, bin, frame] partendo dagli STFT [frame, bin]
         private DenseTensor<float> PrepareTensorFromSTFT(Complex[,] stftL, Complex[,] stftR)
         {
             int frames = stftL.GetLength(0);
             int freqBins = stftL.GetLength(1);
 
-            // The STFT array is [frame, bin]; the model declares [1, 4, bins, frames].
             var tensor = new DenseTensor<float>(new[] { 1, 4, freqBins, frames });
 
             for (int t = 0; t < frames; t++)
