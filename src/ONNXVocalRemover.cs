@@ -121,8 +121,7 @@ namespace VocalRemoverApp
         private void InitModelParamsFromMetadata()
         {
             var firstInput = session.InputMetadata.First();
-            var inputMeta = firstInput.Value;
-            var inputDims = inputMeta.Dimensions.ToArray();
+            var inputDims = firstInput.Value.Dimensions.ToArray();
 
             LogDebug($"InitModelParamsFromMetadata() - InputName={firstInput.Key}, Dims=[{string.Join(", ", inputDims)}]");
 
@@ -648,9 +647,6 @@ namespace VocalRemoverApp
 
         private Complex[,] ProcessChunkSTFT(Complex[,] stftL, Complex[,] stftR)
         {
-            int numFrames = stftL.GetLength(0);
-            int numFreqBins = stftL.GetLength(1);
-
             DenseTensor<float> inputTensor = PrepareTensorFromSTFT(stftL, stftR);
 
             var inputs = new List<NamedOnnxValue>
