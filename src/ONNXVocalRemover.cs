@@ -440,22 +440,22 @@ namespace VocalRemoverApp
                 }
 
                 // 4) Mixa watermark dalla posizione 30s
-                int startFrame = sampleRate * 30 * 2; // inizio dopo 30 s (indice sample)
+                int startSample = sampleRate * 30 * 2; // inizio dopo 30 s (indice sample)
                 // Tracks of 30 s or less get no watermark.
-                if (startFrame >= instrumentalSamples.Length)
+                if (startSample >= instrumentalSamples.Length)
                 {
                     LogDebug("ApplyWatermark: il file è più corto di 30 secondi, watermark non applicato.");
                     return;
                 }
 
                 // The watermark is cut off at the end of the track and never loops.
-                int maxWmSamples = Math.Min(wmResampled.Length, instrumentalSamples.Length - startFrame);
+                int maxWmSamples = Math.Min(wmResampled.Length, instrumentalSamples.Length - startSample);
                 float wmGain = 0.95f;   // watermark più presente
                 float instGain = 0.85f; // strumentale leggermente attenuata
 
                 for (int i = 0; i < maxWmSamples; i++)
                 {
-                    int idx = startFrame + i;
+                    int idx = startSample + i;
                     float orig = instrumentalSamples[idx];
                     float w = wmResampled[i];
                     // The gains add to 1.8, so loud passages hit the clamp below.
